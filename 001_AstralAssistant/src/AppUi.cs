@@ -2,6 +2,7 @@
  * Notify gives view models change notification named after the calling member. ChipChoice wraps a
  * Chip with a Selected flag and reports each real change both to bindings and to a callback.
  * Settings holds the user's stored choices, with a default for every field except OcrRegion.
+ * WindowFrame keeps a window inside the work area of the screen it is on.
  */
 using System;
 using System.Collections.Generic;
@@ -56,5 +57,40 @@ namespace AstralAssistant {
     /// This is the only setting with no initializer, so it stays null until it is assigned.
     /// </summary>
     public CaptureRegion OcrRegion { get; set; }
+  }
+
+  public static class WindowFrame {
+    /// <summary>
+    /// Caps the window's size to the work area less margin DIPs on each side, and moves the window
+    /// back inside the work area whenever it is placed or moved partly outside it.
+    /// </summary>
+    public static void Configure(Window window, double margin) {
+      window.SourceInitialized += (_, _) => Fit(window, margin);
+      window.Loaded += (_, _) => Fit(window, margin);
+      window.LocationChanged += (_, _) => Fit(window, margin);
+    }
+
+    private static void Fit(Window window, double margin) {
+      var handle = new WindowInteropHelper(window).Handle;
+      // Without a handle, as in a layout preview, the window is on no screen yet.
+      if (handle == IntPtr.Zero) return;
+      // The work area is in pixels; dividing by the window's DPI scale gives DIPs.
+      Drawing.Rectangle area = WinForms.Screen.FromHandle(handle).WorkingArea;
+      var dpi = VisualTreeHelper.GetDpi(window);
+      double left = area.Left / dpi.DpiScaleX, top = area.Top / dpi.DpiScaleY;
+      double width = area.Width / dpi.DpiScaleX, height = area.Height / dpi.DpiScaleY;
+      window.MaxWidth = Math.Max(0, width - 2 * margin);
+      window.MaxHeight = Math.Max(0, height - 2 * margin);
+      // A minimised or maximised window is left where Windows put it, and a NaN position means
+      // Windows has not placed it yet.
+      if (window.WindowState != WindowState.Normal || double.IsNaN(window.Left) || double.IsNaN(window.Top)) return;
+      double actualWidth = Math.Min(window.ActualWidth, window.MaxWidth), actualHeight = Math.Min(window.ActualHeight, window.MaxHeight);
+      double x = Math.Max(left, Math.Min(window.Left, left + width - actualWidth));
+      double y = Math.Max(top, Math.Min(window.Top, top + height - actualHeight));
+      // Moves under one DIP are skipped, so rounding to whole pixels cannot keep re-raising
+      // LocationChanged.
+      if (Math.Abs(window.Left - x) >= 1) window.Left = x;
+      if (Math.Abs(window.Top - y) >= 1) window.Top = y;
+    }
   }
 }

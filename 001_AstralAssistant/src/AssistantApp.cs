@@ -347,7 +347,7 @@ public sealed class AssistantApp : System.Windows.Application
             // Only the Checking phase is reset, so a phase set meanwhile, such as a started
             // download, is kept. The same happens when the check throws.
             if (Model.AppUpdatePhase == AppUpdatePhase.Checking)
-                Model.AppUpdatePhase = AppUpdatePhase.Idle;
+                Model.AppUpdatePhase = AppUpdatePhase.None;
         }
     }
 

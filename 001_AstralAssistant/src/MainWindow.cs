@@ -18,7 +18,7 @@ namespace AstralAssistant {
     public MainWindow(AssistantApp host) {
       app = host;
       InitializeComponent();
-      // Bindings such as Candidates and RecognitionSuggestions in the XAML resolve against this
+      // Bindings such as SelectedChips and RecognitionSuggestions in the XAML resolve against this
       // shared model.
       DataContext = app.Model;
       WindowFrame.Configure(this, 72);

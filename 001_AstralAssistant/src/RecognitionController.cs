@@ -1,0 +1,121 @@
+/*
+ * Reads chip candidates from the game's screen when the mod sends none. PollAsync runs every two
+ * seconds: while automatic recognition is on, no live mod signal exists and the game is in front,
+ * it captures the game (only the calibrated region when one is set), reads it with the OCR worker
+ * and matches the text against the chip catalogue; a candidate row seen twice in a row replaces
+ * the candidates and shows the automatic recommendation. RecognizeAsync does the same on request
+ * with the assistant's windows hidden, and with calibrate stores a region around the candidate row
+ * it found. ImportAsync reads a screenshot file the user picks. One reading runs at a time.
+ */
+using System.Drawing;
+
+namespace AstralAssistant;
+
+public sealed class RecognitionController : IDisposable
+{
+    private readonly AssistantApp app;
+    private readonly WindowsOcr ocr = new();
+    private readonly RecognitionStability stability = new();
+    private bool busy;
+
+    public RecognitionController(AssistantApp host) { app = host; }
+
+    private Model Model => app.Model;
+
+    public async Task PollAsync()
+    {
+        if (busy || app.Exiting || !Model.AutoRecognize || app.Choices?.HasLiveSignal == true) return;
+        var window = GameCapture.FindGame();
+        if (!GameCapture.IsForeground(window)) return;
+        busy = true;
+        try
+        {
+            byte[] png;
+            using (var image = GameCapture.Capture(window, Model.OcrRegion)) png = GameCapture.ToPng(image);
+            var result = CandidateMatcher.Match(await ocr.ReadAsync(png), Model.Chips, Model.OcrRegion is not null);
+            // Only a candidate scene counts; anything else resets the confirmation.
+            if (!stability.Observe(result.CandidateScene ? result.Signature : "") || app.Exiting) return;
+            var ids = result.Hits.Select(h => h.Chip.Id).Order();
+            // A row that is already applied is left alone, so the popup is not shown every poll.
+            if (ids.SequenceEqual(Model.SelectedChips.Select(c => c.Chip.Id).Order())) return;
+            Show(result, "自动识别到");
+            app.ShowAutomaticRecommendation();
+        }
+        catch (Exception ex) { SettingsStore.Log(ex); }
+        finally { busy = false; }
+    }
+
+    public Task RecognizeAsync(bool calibrate) => Read(calibrate ? "正在校准识别区域…" : "正在识别当前筹码…", async () =>
+    {
+        var window = GameCapture.FindGame();
+        if (window == IntPtr.Zero) { Model.RecognitionStatus = "没有找到游戏窗口，请先启动游戏。"; return; }
+        byte[] png;
+        Size size;
+        var visible = app.HideForCapture();
+        try
+        {
+            // Gives the hidden windows time to leave the screen before it is copied.
+            await Task.Delay(250);
+            using var image = GameCapture.Capture(window, calibrate ? null : Model.OcrRegion);
+            png = GameCapture.ToPng(image);
+            size = image.Size;
+        }
+        finally { app.RestoreAfterCapture(visible); }
+        var result = CandidateMatcher.Match(await ocr.ReadAsync(png), Model.Chips, calibrate || Model.OcrRegion is not null);
+        if (calibrate) Calibrate(result, size);
+        else Show(result, "识别到");
+    });
+
+    public Task ImportAsync()
+    {
+        if (busy) return Task.CompletedTask;
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "导入游戏截图", Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp" };
+        if (dialog.ShowDialog() != true) return Task.CompletedTask;
+        return Read("正在识别截图…", async () =>
+            Show(CandidateMatcher.Match(await ocr.ReadAsync(await File.ReadAllBytesAsync(dialog.FileName)), Model.Chips, false), "截图中识别到"));
+    }
+
+    public void ResetRegion()
+    {
+        Model.SetRecognitionRegion(null!);
+        Model.RecognitionStatus = "已重置识别区域 · 识别整个游戏窗口";
+    }
+
+    /// <summary>Runs one requested reading; its failure becomes the status.</summary>
+    private async Task Read(string status, Func<Task> work)
+    {
+        if (busy) return;
+        busy = true;
+        Model.IsRecognizing = true;
+        Model.RecognitionStatus = status;
+        try { await work(); }
+        catch (Exception ex) { SettingsStore.Log(ex); Model.RecognitionStatus = ex.Message; }
+        finally { busy = false; Model.IsRecognizing = false; }
+    }
+
+    /// <summary>
+    /// The region reaches well beyond the names of the candidate row, so small layout shifts stay
+    /// inside it.
+    /// </summary>
+    private void Calibrate(RecognitionResult result, Size size)
+    {
+        if (!result.CandidateScene) { Model.RecognitionStatus = "没有找到候选筹码行，请在选择筹码时校准。"; return; }
+        double left = Math.Max(0, result.Hits.Min(h => h.X) / size.Width - .15), right = Math.Min(1, result.Hits.Max(h => h.X) / size.Width + .15);
+        double top = Math.Max(0, result.Hits.Min(h => h.Y) / size.Height - .1), bottom = Math.Min(1, result.Hits.Max(h => h.Y) / size.Height + .15);
+        var region = new CaptureRegion(left, top, right - left, bottom - top);
+        if (!region.Valid) { Model.RecognitionStatus = "候选筹码行过小，请在完整的选择画面校准。"; return; }
+        Model.SetRecognitionRegion(region);
+        Show(result, "已校准识别区域 · 识别到");
+    }
+
+    private void Show(RecognitionResult result, string found)
+    {
+        Model.RecognitionSuggestions.Clear();
+        foreach (var chip in result.Suggestions) Model.RecognitionSuggestions.Add(chip);
+        if (result.Hits.Count > 0) Model.ReplaceCandidates(result.Hits.Select(h => h.Chip.Id));
+        Model.RecognitionStatus = result.Hits.Count > 0 ? $"{found} {result.Hits.Count} 个筹码" + (result.Suggestions.Count > 0 ? " · 另有筹码待确认" : "")
+            : result.Suggestions.Count > 0 ? "没有完全识别的筹码，请确认下方建议" : "没有识别到筹码，可以手动选择";
+    }
+
+    public void Dispose() => ocr.Dispose();
+}
