@@ -6,7 +6,7 @@
  * checks its version and embedded resources. WriteJob records what to replace for Run, which the
  * new executable runs with --apply-app-update: it waits for the old assistant to exit, copies the
  * package over the install with a backup of every replaced file, puts the backup back if a copy
- * fails, and then starts the installed assistant.
+ * fails, and then starts the installed assistant, updated or as it was.
  */
 using System.Diagnostics;
 using System.IO.Compression;
@@ -93,19 +93,27 @@ public static class AppUpdateInstaller
 
     public static int Run(string jobPath)
     {
+        Job job;
         try
         {
-            var job = JsonSerializer.Deserialize<Job>(File.ReadAllText(jobPath)) ?? throw new InvalidDataException("更新任务无效。");
+            job = JsonSerializer.Deserialize<Job>(File.ReadAllText(jobPath)) ?? throw new InvalidDataException("更新任务无效。");
             WaitForExit(job.ProcessId);
-            Replace(job.PackageRoot, job.TargetRoot, Path.Combine(job.WorkDirectory, "rollback"));
+        }
+        catch (Exception ex) { SettingsStore.Log(ex); return 1; }
+        var code = 0;
+        try { Replace(job.PackageRoot, job.TargetRoot, Path.Combine(job.WorkDirectory, "rollback")); }
+        catch (Exception ex) { SettingsStore.Log(ex); code = 1; }
+        // The assistant comes back either way: updated, or as it was after the rollback.
+        try
+        {
             var installed = Path.Combine(job.TargetRoot, ProgramFolder, ExecutableName);
             using var started = Process.Start(new ProcessStartInfo(File.Exists(installed) ? installed : Path.Combine(job.TargetRoot, ExecutableName))
             {
                 UseShellExecute = false, WorkingDirectory = job.TargetRoot
             });
-            return 0;
         }
-        catch (Exception ex) { SettingsStore.Log(ex); return 1; }
+        catch (Exception ex) { SettingsStore.Log(ex); code = 1; }
+        return code;
     }
 
     /// <summary>The old assistant exits right after starting the update; it gets two minutes.</summary>
