@@ -62,12 +62,22 @@ namespace AstralAssistant {
   public static class WindowFrame {
     /// <summary>
     /// Caps the window's size to the work area less margin DIPs on each side, and moves the window
-    /// back inside the work area whenever it is placed or moved partly outside it.
+    /// back inside the work area whenever it is placed or moved partly outside it. WPF limits a
+    /// maximised window to the cap as well, so the cap is lifted as the maximise command
+    /// (SC_MAXIMIZE) arrives, before Windows sizes the window, and put back in the normal state;
+    /// moves meanwhile leave it lifted.
     /// </summary>
     public static void Configure(Window window, double margin) {
-      window.SourceInitialized += (_, _) => Fit(window, margin);
+      window.SourceInitialized += (_, _) => {
+        Fit(window, margin);
+        HwndSource.FromHwnd(new WindowInteropHelper(window).Handle)?.AddHook((IntPtr _, int message, IntPtr command, IntPtr _, ref bool _) => {
+          if (message == 0x0112 && (command.ToInt64() & 0xFFF0) == 0xF030) window.MaxWidth = window.MaxHeight = double.PositiveInfinity;
+          return IntPtr.Zero;
+        });
+      };
       window.Loaded += (_, _) => Fit(window, margin);
-      window.LocationChanged += (_, _) => Fit(window, margin);
+      window.LocationChanged += (_, _) => { if (!double.IsPositiveInfinity(window.MaxWidth)) Fit(window, margin); };
+      window.StateChanged += (_, _) => Fit(window, margin);
     }
 
     private static void Fit(Window window, double margin) {
@@ -79,8 +89,11 @@ namespace AstralAssistant {
       var dpi = VisualTreeHelper.GetDpi(window);
       double left = area.Left / dpi.DpiScaleX, top = area.Top / dpi.DpiScaleY;
       double width = area.Width / dpi.DpiScaleX, height = area.Height / dpi.DpiScaleY;
-      window.MaxWidth = Math.Max(0, width - 2 * margin);
-      window.MaxHeight = Math.Max(0, height - 2 * margin);
+      if (window.WindowState == WindowState.Maximized) window.MaxWidth = window.MaxHeight = double.PositiveInfinity;
+      else if (window.WindowState == WindowState.Normal) {
+        window.MaxWidth = Math.Max(0, width - 2 * margin);
+        window.MaxHeight = Math.Max(0, height - 2 * margin);
+      }
       // A minimised or maximised window is left where Windows put it, and a NaN position means
       // Windows has not placed it yet.
       if (window.WindowState != WindowState.Normal || double.IsNaN(window.Left) || double.IsNaN(window.Top)) return;

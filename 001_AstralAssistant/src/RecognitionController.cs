@@ -3,9 +3,12 @@
  * seconds: while automatic recognition is on, no live mod signal exists and the game is in front,
  * it captures the game (only the calibrated region when one is set), reads it with the OCR worker
  * and matches the text against the chip catalogue; a candidate row seen twice in a row replaces
- * the candidates and shows the automatic recommendation. RecognizeAsync does the same on request
- * with the assistant's windows hidden, and with calibrate stores a region around the candidate row
- * it found. ImportAsync reads a screenshot file the user picks. One reading runs at a time.
+ * the candidates and shows the automatic recommendation, once for each row. The poll hides the
+ * strip it showed whenever it would not show it now (recognition off, the game not in front, no
+ * candidate scene); while the mod's signal is live, the strip is the mod path's to show and hide.
+ * RecognizeAsync does the same on request with the assistant's windows hidden, and with calibrate
+ * stores a region around the candidate row it found. ImportAsync reads a screenshot file the user
+ * picks. One reading runs at a time.
  */
 using System.Drawing;
 
@@ -16,7 +19,9 @@ public sealed class RecognitionController : IDisposable
     private readonly AssistantApp app;
     private readonly WindowsOcr ocr = new();
     private readonly RecognitionStability stability = new();
-    private bool busy;
+    private bool busy, shown;
+    /// <summary>The signature of the row that the poll applied last, or "" after a non-candidate scene.</summary>
+    private string applied = "";
 
     public RecognitionController(AssistantApp host) { app = host; }
 
@@ -24,22 +29,29 @@ public sealed class RecognitionController : IDisposable
 
     public async Task PollAsync()
     {
-        if (busy || app.Exiting || !Model.AutoRecognize || app.Choices?.HasLiveSignal == true) return;
+        if (busy || app.Exiting) return;
+        if (app.Choices?.HasLiveSignal == true) { shown = false; return; }
         var window = GameCapture.FindGame();
-        if (!GameCapture.IsForeground(window)) return;
+        bool front = Model.AutoRecognize && GameCapture.IsForeground(window);
+        // The active mini window counts as in front, as it does for the mod path, so focusing it
+        // keeps the strip.
+        if (!front && !(Model.AutoRecognize && app.IsRecommendationActive)) HideShown();
+        if (!front) return;
         busy = true;
         try
         {
             byte[] png;
             using (var image = GameCapture.Capture(window, Model.OcrRegion)) png = GameCapture.ToPng(image);
             var result = CandidateMatcher.Match(await ocr.ReadAsync(png), Model.Chips, Model.OcrRegion is not null);
-            // Only a candidate scene counts; anything else resets the confirmation.
-            if (!stability.Observe(result.CandidateScene ? result.Signature : "") || app.Exiting) return;
-            var ids = result.Hits.Select(h => h.Chip.Id).Order();
-            // A row that is already applied is left alone, so the popup is not shown every poll.
-            if (ids.SequenceEqual(Model.SelectedChips.Select(c => c.Chip.Id).Order())) return;
+            // Only a candidate scene counts; anything else resets the confirmation, forgets the
+            // applied row and hides the strip.
+            if (!result.CandidateScene) { applied = ""; HideShown(); }
+            // A row is applied once, so chips the user removes or clears are not put back every poll.
+            if (!stability.Observe(result.CandidateScene ? result.Signature : "") || app.Exiting || result.Signature == applied) return;
+            applied = result.Signature;
             Show(result, "自动识别到");
             app.ShowAutomaticRecommendation();
+            shown = true;
         }
         catch (Exception ex) { SettingsStore.Log(ex); }
         finally { busy = false; }
@@ -115,6 +127,12 @@ public sealed class RecognitionController : IDisposable
         if (result.Hits.Count > 0) Model.ReplaceCandidates(result.Hits.Select(h => h.Chip.Id));
         Model.RecognitionStatus = result.Hits.Count > 0 ? $"{found} {result.Hits.Count} 个筹码" + (result.Suggestions.Count > 0 ? " · 另有筹码待确认" : "")
             : result.Suggestions.Count > 0 ? "没有完全识别的筹码，请确认下方建议" : "没有识别到筹码，可以手动选择";
+    }
+
+    private void HideShown()
+    {
+        if (shown) app.HideAutomaticRecommendation();
+        shown = false;
     }
 
     public void Dispose() => ocr.Dispose();

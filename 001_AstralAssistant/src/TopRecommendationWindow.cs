@@ -2,8 +2,10 @@
  * Code-behind for the recommendation strip shown over the top of the game while chips are being
  * chosen. It is topmost and never takes focus: WPF shows it without activating it, and the
  * WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW styles keep clicks from activating it and keep it out of
- * the task switcher. Place centres it at the top of the game's client area, and fails when the
- * game window is missing or minimised.
+ * the task switcher. Its display affinity keeps it out of screen captures (Windows 10 2004 and
+ * later; earlier versions capture it black), so the screen poll never reads its own chip names.
+ * Place centres it at the top of the game's client area, and fails when the game window is missing
+ * or minimised.
  */
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -15,9 +17,11 @@ namespace AstralAssistant;
 public partial class TopRecommendationWindow : Window
 {
     private const int ExtendedStyle = -20, NoActivate = 0x08000000, ToolWindow = 0x00000080;
+    private const uint ExcludeFromCapture = 0x11;
 
     [DllImport("user32.dll")] private static extern int GetWindowLong(IntPtr window, int index);
     [DllImport("user32.dll")] private static extern int SetWindowLong(IntPtr window, int index, int value);
+    [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(IntPtr window, uint affinity);
 
     public TopRecommendationWindow(Model model)
     {
@@ -27,6 +31,7 @@ public partial class TopRecommendationWindow : Window
         {
             var handle = new WindowInteropHelper(this).Handle;
             SetWindowLong(handle, ExtendedStyle, GetWindowLong(handle, ExtendedStyle) | NoActivate | ToolWindow);
+            SetWindowDisplayAffinity(handle, ExcludeFromCapture);
         };
     }
 

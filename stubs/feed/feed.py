@@ -74,8 +74,9 @@ def publish(packages, served, key):
         snapshot = json.loads(gzip.decompress(packed))["sourceSnapshot"]
         name = "recommendation-%s.json.gz" % sha256(packed)
         open(os.path.join(data_dir, name), "wb").write(packed)
-        manifest = {"format": "astral-assistant-data-v1", "revision": sha256(packed), "publishedUtc": now(), "dataFile": name,
-                    "sha256": sha256(packed), "bytes": len(packed), "snapshot": snapshot}
+        # The publisher writes revision and sha256 in upper-case hex; dataFile keeps the lower-case name.
+        manifest = {"format": "astral-assistant-data-v1", "revision": sha256(packed).upper(), "publishedUtc": now(), "dataFile": name,
+                    "sha256": sha256(packed).upper(), "bytes": len(packed), "snapshot": snapshot}
         open(os.path.join(data_dir, "recommendation-manifest.json"), "wb").write(sign(json.dumps(manifest).encode(), key))
     return len(releases), len(modules), len(datasets)
 

@@ -171,10 +171,11 @@ namespace Windows.Media.Ocr
             try
             {
                 File.WriteAllBytes(image, bitmap.Encoded);
-                // TSV columns: level, page, block, paragraph, line, word, left, top, width, height,
-                // confidence, text. Level 5 rows are words; a line is the words sharing the first
-                // five numbers.
-                var words = Tesseract("\"" + image + "\" stdout -l " + language + " tsv").Split('\n').Skip(1)
+                // Page mode 11 (sparse text) keeps lone UI text, such as a pick title, that the
+                // default mode drops. TSV columns: level, page, block, paragraph, line, word, left,
+                // top, width, height, confidence, text. Level 5 rows are words; a line is the words
+                // sharing the first five numbers.
+                var words = Tesseract("\"" + image + "\" stdout -l " + language + " --psm 11 tsv").Split('\n').Skip(1)
                     .Select(row => row.TrimEnd('\r').Split('\t'))
                     .Where(f => f.Length == 12 && f[0] == "5" && f[11].Trim().Length > 0);
                 var lines = words.GroupBy(f => string.Join(".", f.Skip(1).Take(4)))
