@@ -3,9 +3,10 @@
  * seconds: while automatic recognition is on, no live mod signal exists and the game is in front,
  * it captures the game (only the calibrated region when one is set), reads it with the OCR worker
  * and matches the text against the chip catalogue; a candidate row seen twice in a row replaces
- * the candidates and shows the automatic recommendation, once for each row. The poll hides the
- * strip it showed whenever it would not show it now (recognition off, the game not in front, no
- * candidate scene); while the mod's signal is live, the strip is the mod path's to show and hide.
+ * the candidates once for each row, and shows the automatic recommendation whenever that row is on
+ * screen and the strip is hidden. The poll hides the strip it showed whenever it would not show it
+ * now (recognition off, the game not in front, no candidate scene); while the mod's signal is live,
+ * the strip is the mod path's to show and hide.
  * RecognizeAsync does the same on request with the assistant's windows hidden, and with calibrate
  * stores a region around the candidate row it found. ImportAsync reads a screenshot file the user
  * picks. One reading runs at a time.
@@ -46,10 +47,11 @@ public sealed class RecognitionController : IDisposable
             // Only a candidate scene counts; anything else resets the confirmation, forgets the
             // applied row and hides the strip.
             if (!result.CandidateScene) { applied = ""; HideShown(); }
-            // A row is applied once, so chips the user removes or clears are not put back every poll.
-            if (!stability.Observe(result.CandidateScene ? result.Signature : "") || app.Exiting || result.Signature == applied) return;
+            // A row is applied once, so chips the user removes or clears are not put back every poll;
+            // the strip comes back whenever that row is on screen and the strip is hidden.
+            if (!stability.Observe(result.CandidateScene ? result.Signature : "") || app.Exiting || (result.Signature == applied && shown)) return;
+            if (result.Signature != applied) Show(result, "自动识别到");
             applied = result.Signature;
-            Show(result, "自动识别到");
             app.ShowAutomaticRecommendation();
             shown = true;
         }
