@@ -70,11 +70,15 @@ public static class CandidateMatcher
             {
                 // A word is selected when its normalized span [position, end) overlaps the match.
                 // With words "ab" and "cd" and a match at 2 with length 2, only "cd" is selected.
+                // end is the normalized length of the words so far, so a 冫 and 中 split across two
+                // words count once, as in the joined line.
                 var position = 0;
+                var words = "";
                 var selected = new List<OcrWord>();
                 foreach (var word in line.Words)
                 {
-                    var end = position + Normalize(word.Text).Length;
+                    words += word.Text;
+                    var end = Normalize(words).Length;
                     if (end > item.Start && position < item.Start + item.Length) selected.Add(word);
                     position = end;
                 }

@@ -222,9 +222,9 @@ public sealed class GameChoiceBridge : IDisposable
         // Actions must be read even when the snapshot is absent or closed.
         snapshot = overlay.ReadActions(snapshot, DateTime.UtcNow, running);
         // foreground also counts an active recommendation, so focusing the companion does not hide
-        // its own popup.
+        // its own popup. Native UI counts as not in front, so the popup comes back when it goes.
         consumer.Apply(snapshot,
-            GameCapture.IsForeground(GameCapture.FindGame()) || app.IsRecommendationActive);
+            (GameCapture.IsForeground(GameCapture.FindGame()) || app.IsRecommendationActive) && !overlay.HasNativeUi);
         if (overlay.HasNativeUi)
         {
             // Native UI takes over; keep the companion popup off the screen.

@@ -43,6 +43,8 @@ public static class OcrSelfTest
             {
                 using var title = new Font("Microsoft YaHei UI", 36);
                 using var name = new Font("Microsoft YaHei UI", 27);
+                using var hint = new Font("Microsoft YaHei UI", 12);
+                using var panel = new SolidBrush(Color.FromArgb(60, 49, 65));
                 graphics.Clear(Color.FromArgb(34, 29, 43));
                 graphics.DrawString("选择筹码", title, Brushes.White, 60, 45);
                 var chips = new[] { "普通瞄具", "缓冲盾牌", "美工刀-初级" };
@@ -50,10 +52,10 @@ public static class OcrSelfTest
                 {
                     // Three panels 480 pixels apart, each with a name at the same height and a
                     // small hint below it, give an aligned row under the title.
-                    graphics.FillRectangle(new SolidBrush(Color.FromArgb(60, 49, 65)), 45 + i * 480, 180, 450, 260);
+                    graphics.FillRectangle(panel, 45 + i * 480, 180, 450, 260);
                     graphics.DrawString(chips[i], name, Brushes.White, 70 + i * 480, 245);
                     graphics.DrawString("请从以上筹码中选择",
-                        new Font("Microsoft YaHei UI", 12), Brushes.LightPink, 70 + i * 480, 380);
+                        hint, Brushes.LightPink, 70 + i * 480, 380);
                 }
             }
             // The rendered image is saved beside the report, and its path is included in that

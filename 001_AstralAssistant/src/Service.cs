@@ -21,10 +21,14 @@ public sealed class SelectionEqualsConverter : IValueConverter
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        // Only a true value writes the parameter back, converted to the source type. Any other
-        // value returns DoNothing and leaves the source unchanged.
+        // Only a true value writes the parameter back, converted to the source type; a nullable
+        // source takes its underlying type, and an enum is parsed from the parameter's name or
+        // number. Any other value returns DoNothing and leaves the source unchanged.
+        var type = Nullable.GetUnderlyingType(targetType) ?? targetType;
         return value is true
-            ? System.Convert.ChangeType(parameter, targetType, CultureInfo.InvariantCulture)
+            ? type.IsEnum
+                ? Enum.Parse(type, System.Convert.ToString(parameter, CultureInfo.InvariantCulture)!)
+                : System.Convert.ChangeType(parameter, type, CultureInfo.InvariantCulture)
             : Binding.DoNothing;
     }
 }

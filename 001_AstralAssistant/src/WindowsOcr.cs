@@ -75,6 +75,7 @@ public sealed class WindowsOcr : IDisposable
         }
         finally
         {
+            if (disposed) Reset();
             gate.Release();
         }
     }
@@ -93,8 +94,10 @@ public sealed class WindowsOcr : IDisposable
     public void Dispose()
     {
         // Set first so that later ReadAsync calls throw ObjectDisposedException instead of
-        // starting a new helper.
+        // starting a new helper. A running call holds the gate and resets the helper as it ends.
         disposed = true;
+        if (!gate.Wait(0)) return;
         Reset();
+        gate.Release();
     }
 }
