@@ -87,12 +87,12 @@ public static class CandidateMatcher
             }
 
             var hitIds = lineHits.Select(h => h.Chip.Id).ToHashSet();
-            var rideSuggested = false;
+            var variantSuggested = false;
             // Names without '-' form their own key.
             foreach (var group in catalog.GroupBy(c => Normalize(c.Name.Split('-')[0])))
             {
                 if (group.Count() < 2 || group.Key.Length < 2 || !normalized.Contains(group.Key) || group.Any(c => hitIds.Contains(c.Id))) continue;
-                rideSuggested = true;
+                variantSuggested = true;
                 var variants = group.ToList();
                 // Prefer the single variant whose suffix is also legible.
                 var legible = variants.Where(c => normalized.Contains(Normalize(c.Name.Split('-').Last()))).ToList();
@@ -101,7 +101,7 @@ public static class CandidateMatcher
                 suggestions.AddRange(legible.Count == 1 ? legible : variants);
             }
             // Only substitutions count: "abd" suggests "abc", but "abcd" does not.
-            if (!rideSuggested && lineHits.Count == 0 && normalized.Length is >= 3 and <= 12)
+            if (!variantSuggested && lineHits.Count == 0 && normalized.Length is >= 3 and <= 12)
             {
                 // Names of the same length differing in a single character are suggested.
                 foreach (var related in catalog.Where(c => Normalize(c.Name).Length == normalized.Length
@@ -117,10 +117,10 @@ public static class CandidateMatcher
         var confident = hits
             .Select(h => hits.Where(o => Math.Abs(o.Y - h.Y) <= 42).ToList())
             .OrderByDescending(g => g.Count).FirstOrDefault() ?? new List<ChipHit>();
-        var safeDense = (pickTitle || calibrated) && confident.Count >= 2 && confident.Count <= 8;
-        var chosen = safeDense ? confident : hits;
+        var candidateScene = (pickTitle || calibrated) && confident.Count >= 2 && confident.Count <= 8;
+        var chosen = candidateScene ? confident : hits;
         return new RecognitionResult(chosen,
             suggestions.Where(s => !chosen.Any(h => h.Chip.Id == s.Id)).DistinctBy(c => c.Id).Take(12).ToList(),
-            safeDense);
+            candidateScene);
     }
 }

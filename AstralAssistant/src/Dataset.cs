@@ -43,7 +43,7 @@ public sealed class Dataset
     /// <summary>
     /// JSON null becomes a missing value; any other kind must be a number or GetDouble throws.
     /// </summary>
-    private static double? N(JsonElement e) => e.ValueKind == JsonValueKind.Null ? null : e.GetDouble();
+    private static double? OptionalNumber(JsonElement e) => e.ValueKind == JsonValueKind.Null ? null : e.GetDouble();
 
     private void ApplyGameContent()
     {
@@ -161,7 +161,7 @@ public sealed class Dataset
                 // as a whole.
                 if (++records > 1_000_000) throw new InvalidDataException("推荐数据记录过多。");
                 if (value.GetArrayLength() != 9) throw new InvalidOperationException("推荐数据格式不正确");
-                var score = new Score(value[0].GetInt32(), value[1].GetInt32(), N(value[2]), N(value[3]), N(value[4]), value[5].GetInt32(), N(value[6]), N(value[7]), value[8].GetString()!);
+                var score = new Score(value[0].GetInt32(), value[1].GetInt32(), OptionalNumber(value[2]), OptionalNumber(value[3]), OptionalNumber(value[4]), value[5].GetInt32(), OptionalNumber(value[6]), OptionalNumber(value[7]), value[8].GetString()!);
                 if (!heroIds.Contains(score.Hero) || !itemIds.Contains(score.Item) || score.Appearances < 0 ||
                     string.IsNullOrWhiteSpace(score.Earnings) || score.Earnings.Length > 80 ||
                     new[] { score.Lower, score.Efficiency, score.Combined, score.WinRate, score.PickRate }.Any(v => v is not null && !double.IsFinite(v.Value)) ||

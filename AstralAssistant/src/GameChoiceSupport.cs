@@ -33,26 +33,26 @@ public sealed record GameChoiceSnapshot(
         // Expects exactly 11 fields: marker "1", write tick, session GUID in N format, revision,
         // state, five ids and the candidate list. The tick may not lie in the future or be more
         // than 40,000,000 ticks (4 seconds) old, so a stopped mod yields null.
-        string[] p = text.Split('|');
-        if (p.Length != 11 || p[0] != "1" || !long.TryParse(p[1], out long tick) ||
+        string[] fields = text.Split('|');
+        if (fields.Length != 11 || fields[0] != "1" || !long.TryParse(fields[1], out long tick) ||
             tick <= 0 || tick > now.Ticks || now.Ticks - tick > 40_000_000 ||
-            !Guid.TryParseExact(p[2], "N", out _) || !long.TryParse(p[3], out long rev) ||
-            rev < 1 || p[4] is not ("open" or "closed" or "refreshing"))
+            !Guid.TryParseExact(fields[2], "N", out _) || !long.TryParse(fields[3], out long revision) ||
+            revision < 1 || fields[4] is not ("open" or "closed" or "refreshing"))
             return null;
 
         // Fields 5 to 9 become Hero, Map, Level, Round and Rerolls in that order;
         // NumberStyles.None rejects signs and spaces, so "-1" or " 3" fail.
         var ids = new int[5];
         for (int i = 0; i < 5; i++)
-            if (!int.TryParse(p[5 + i], System.Globalization.NumberStyles.None,
+            if (!int.TryParse(fields[5 + i], System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out ids[i])) return null;
 
         var candidates = Array.Empty<int>();
         // An open state needs 1 to 8 distinct positive candidates and a positive hero, so
         // "12,7,12" fails the Distinct check. Other states must carry an empty last field.
-        if (p[4] == "open")
+        if (fields[4] == "open")
         {
-            string[] parts = p[10].Split(',');
+            string[] parts = fields[10].Split(',');
             if (parts.Length is < 1 or > 8 || ids[0] <= 0) return null;
             candidates = new int[parts.Length];
             for (int i = 0; i < parts.Length; i++)
@@ -61,10 +61,10 @@ public sealed record GameChoiceSnapshot(
                     candidates[i] <= 0) return null;
             if (candidates.Distinct().Count() != candidates.Length) return null;
         }
-        else if (p[10].Length != 0) return null;
+        else if (fields[10].Length != 0) return null;
 
         return new GameChoiceSnapshot(
-            p[2], rev, p[4], ids[0], ids[1], ids[2], ids[3], ids[4], candidates);
+            fields[2], revision, fields[4], ids[0], ids[1], ids[2], ids[3], ids[4], candidates);
     }
 }
 

@@ -39,10 +39,10 @@ public static class GameService
     {
         foreach (var name in Names)
         {
-            var p = Process.GetProcessesByName(name);
+            var processes = Process.GetProcessesByName(name);
             // The finally block disposes every Process handle, including on the early return.
-            try { if (p.Length != 0) return true; }
-            finally { foreach (var x in p) x.Dispose(); }
+            try { if (processes.Length != 0) return true; }
+            finally { foreach (var process in processes) process.Dispose(); }
         }
         return false;
     }
@@ -97,15 +97,15 @@ public static class GameService
         {
             shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")
                 ?? throw new InvalidOperationException("无法创建启动快捷方式"));
-            dynamic s = shell!;
-            shortcut = s.CreateShortcut(StartupPath);
-            dynamic l = shortcut!;
-            l.TargetPath = exe;
-            l.Arguments = "--watch";
-            l.WorkingDirectory = Path.GetDirectoryName(exe);
-            l.Description = "检测到游戏启动后显示筹码推荐小窗";
-            l.IconLocation = exe + ",0";
-            l.Save();
+            dynamic script = shell!;
+            shortcut = script.CreateShortcut(StartupPath);
+            dynamic link = shortcut!;
+            link.TargetPath = exe;
+            link.Arguments = "--watch";
+            link.WorkingDirectory = Path.GetDirectoryName(exe);
+            link.Description = "检测到游戏启动后显示筹码推荐小窗";
+            link.IconLocation = exe + ",0";
+            link.Save();
             // Deleting the old-named shortcut only after Save leaves exactly one shortcut under
             // the current name.
             if (File.Exists(LegacyStartupPath)) File.Delete(LegacyStartupPath);

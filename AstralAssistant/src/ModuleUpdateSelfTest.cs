@@ -25,10 +25,10 @@ public static class ModuleUpdateSelfTest
         var assertions = 0;
         // Counts every check, passing or not, so the report's assertion total equals the number of
         // checks reached; the first failure throws and ends the run.
-        void Check(bool yes, string why)
+        void Check(bool condition, string message)
         {
             assertions++;
-            if (!yes) throw new InvalidOperationException(why);
+            if (!condition) throw new InvalidOperationException(message);
         }
         try
         {
