@@ -273,12 +273,12 @@ public sealed class AssistantApp : System.Windows.Application
                 ReportUsage();
             }
         };
-        _ = CheckDataUpdates();
+        _ = CheckDataUpdatesNow();
         _ = RefreshGameModuleAsync();
         updateMonitor = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         updateMonitor.Tick += (_, _) =>
         {
-            _ = CheckDataUpdates();
+            _ = CheckDataUpdatesNow();
             _ = CheckAppUpdatesNow();
         };
         updateMonitor.Start();
@@ -312,9 +312,6 @@ public sealed class AssistantApp : System.Windows.Application
             Model.DataUpdateStatus = result.Message;
         });
     }
-
-
-    private Task CheckDataUpdates() => CheckDataUpdatesNow();
 
     public async Task CheckAppUpdatesNow(Task<AppUpdateCheck>? startupCheck = null)
     {

@@ -26,7 +26,7 @@ public sealed class WindowsOcr : IDisposable
             if (worker == null || worker.HasExited)
             {
                 Reset();
-                var process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "OcrWorker.exe"))
+                worker = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "OcrWorker.exe"))
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -35,7 +35,6 @@ public sealed class WindowsOcr : IDisposable
                     StandardInputEncoding = new System.Text.UTF8Encoding(false),
                     StandardOutputEncoding = new System.Text.UTF8Encoding(false),
                 }) ?? throw new InvalidOperationException("无法启动本地文字识别");
-                worker = process;
                 // A closed pipe reads as null and becomes "{}", which fails the ready check.
                 using var ready = JsonDocument.Parse(await worker.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(8)) ?? "{}");
                 if (!ready.RootElement.TryGetProperty("ready", out var readyFlag) || !readyFlag.GetBoolean())
